@@ -530,10 +530,10 @@ namespace rdrd.Controllers
                 .Select(j => j.GetJobCompliance()).ToList();
 
             dynamic dobj = new ExpandoObject();
-            dobj.compliance_ok = list.Where(x => x.rpo_status == JobResult.Ok && x.rto_status == JobResult.Ok).Count();
-            dobj.compliance_failed = list.Where(x => (x.rpo_status != JobResult.Ok || x.rto_status != JobResult.Ok)).Count();
-            dobj.rpo_failed = list.Where(x => (x.rpo_status != JobResult.Ok)).Count();
-            dobj.rto_failed = list.Where(x => (x.rto_status != JobResult.Ok)).Count();
+            dobj.compliance_ok = list.Where(x => x.rpo_status == JobResult.Success && x.rto_status == JobResult.Success).Count();
+            dobj.compliance_failed = list.Where(x => (x.rpo_status != JobResult.Success || x.rto_status != JobResult.Success)).Count();
+            dobj.rpo_failed = list.Where(x => (x.rpo_status != JobResult.Success)).Count();
+            dobj.rto_failed = list.Where(x => (x.rto_status != JobResult.Success)).Count();
             return dobj;
         }
 
@@ -585,7 +585,7 @@ namespace rdrd.Controllers
             HttpResponseMessage message;
             switch (jr)
             {
-                case RunJobResult.Ok:
+                case RunJobResult.Success:
                     message = new HttpResponseMessage(HttpStatusCode.OK)
                     { Content = new StringContent(jr.GetStringValue()) };
                     break;

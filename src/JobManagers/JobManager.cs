@@ -48,7 +48,7 @@ namespace rdrd.JobManagers
 								job_id = jobid,
 								start_time = DateTime.Now,
 								end_time = DateTime.Now,
-								result = JobResult.running,
+								result = JobResult.Running,
 								debug_trace = null,
 								detail = null,
 								operation = jobOperationType
@@ -71,7 +71,7 @@ namespace rdrd.JobManagers
 						var jobStep = new JobStep();
 						jobStep.StartTime = DateTime.Now;
 						jobStep.EndTime = DateTime.Now;
-						jobStep.Result = JobResult.failed;
+						jobStep.Result = JobResult.Failed;
 						jobStep.Description = "UB/RS not licensed to run this job or license expired.";
 
 						using (var context = new RdrContext())
@@ -83,7 +83,7 @@ namespace rdrd.JobManagers
 									job_id = jobid,
 									start_time = DateTime.Now,
 									end_time = DateTime.Now,
-									result = JobResult.failed,
+									result = JobResult.Failed,
 									debug_trace = null,
 									detail = Extensions.ToJsonSerialized(jobStep),
 									operation = jobOperationType
@@ -124,7 +124,7 @@ namespace rdrd.JobManagers
 				var jobStep = new JobStep();
 				jobStep.StartTime = DateTime.Now;
 				jobStep.EndTime = DateTime.Now;
-				jobStep.Result = JobResult.failed;
+				jobStep.Result = JobResult.Failed;
 				jobStep.Description = ex.GetFullMessage();
 								
 				using (var context = new RdrContext())
@@ -136,7 +136,7 @@ namespace rdrd.JobManagers
 							job_id = jobid,
 							start_time = DateTime.Now,
 							end_time = DateTime.Now,
-							result = JobResult.failed,
+							result = JobResult.Failed,
 							debug_trace = null,
 							detail = Extensions.ToJsonSerialized(jobStep),
 							operation = jobOperationType

@@ -6,6 +6,7 @@ using Quartz.Impl;
 using Quartz.Impl.Matchers;
 using zenmerio.rdr.common;
 using zenmerio.rdr.domain.models;
+using IntervalUnit = zenmerio.rdr.domain.models.IntervalUnit;
 
 namespace rdrd.Scheduler
 {
@@ -20,7 +21,7 @@ namespace rdrd.Scheduler
         public static void StartScheduler()
         {
             ISchedulerFactory schedulerFactory = new StdSchedulerFactory();
-            QuartzScheduler = schedulerFactory.GetScheduler();
+            QuartzScheduler = schedulerFactory.GetScheduler().Result;
             QuartzScheduler.Start();
         }
 
@@ -33,7 +34,7 @@ namespace rdrd.Scheduler
         {
             // Rescheduling replaces the job; deleting it also drops its trigger, so the new
             // trigger can reuse the same identity without a duplicate-key error.
-            if (QuartzScheduler.CheckExists(new JobKey("job_" + jobId)))
+            if (QuartzScheduler.CheckExists(new JobKey("job_" + jobId)).Result)
             {
                 RemoveSchedule(jobId);
             }
@@ -84,7 +85,7 @@ namespace rdrd.Scheduler
             {
                 // Failures are logged and swallowed, so the caller cannot tell whether scheduling
                 // succeeded.
-                QuartzScheduler.ScheduleJob(job, trigger);
+                QuartzScheduler.ScheduleJob(job, trigger).Wait();
             }
             catch (Exception ex)
             {
@@ -100,8 +101,8 @@ namespace rdrd.Scheduler
         public static Dictionary<string, string> GetNextRunTime()
         {
             // Value is read without a check, so this throws if any trigger has no next fire time.
-            return QuartzScheduler.GetTriggerKeys(GroupMatcher<TriggerKey>.AnyGroup())
-                .Select(triggerKey => QuartzScheduler.GetTrigger(triggerKey))
+            return QuartzScheduler.GetTriggerKeys(GroupMatcher<TriggerKey>.AnyGroup()).Result
+                .Select(triggerKey => QuartzScheduler.GetTrigger(triggerKey).Result)
                 .ToDictionary(
                     trigger => trigger.Key.Name,
                     trigger => TimeZone.CurrentTimeZone.ToLocalTime(trigger.GetNextFireTimeUtc().Value.DateTime).ToString());
@@ -160,7 +161,7 @@ namespace rdrd.Scheduler
         /// </summary>
         public static void AddMaintenanceTask()
         {
-            if (QuartzScheduler.CheckExists(new JobKey("MaintenanceRdr")))
+            if (QuartzScheduler.CheckExists(new JobKey("MaintenanceRdr")).Result)
             {
                 QuartzScheduler.DeleteJob(new JobKey("MaintenanceRdr"));
             }
@@ -186,7 +187,7 @@ namespace rdrd.Scheduler
         /// </summary>
         public static void AddComplianceReport()
         {
-            if (QuartzScheduler.CheckExists(new JobKey("ReportRdr")))
+            if (QuartzScheduler.CheckExists(new JobKey("ReportRdr")).Result)
             {
                 QuartzScheduler.DeleteJob(new JobKey("ReportRdr"));
             }

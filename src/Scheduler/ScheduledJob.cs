@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Quartz;
 using rdrd.JobManagers;
 using zenmerio.rdr.common;
@@ -13,7 +14,7 @@ namespace rdrd.Scheduler
     /// </summary>
     public class ScheduledJob : IJob
     {
-        public void Execute(IJobExecutionContext context)
+        public Task Execute(IJobExecutionContext context)
         {
             JobDataMap dataMap = context.JobDetail.JobDataMap;
             KeyValuePair<string, object> jobIdEntry = dataMap.FirstOrDefault(x => x.Key == "jobid");
@@ -24,6 +25,7 @@ namespace rdrd.Scheduler
 
             Logger.Information("Run Scheduled Job: " + dataMap["jobid"]);
             JobManager.RunJob(jobId, JobOperationType.Scheduled);
+            return Task.CompletedTask;
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Configuration;
 using System.IO;
+using System.Threading.Tasks;
 using Quartz;
 using zenmerio.rdr.common;
 using rdrd.DAL;
@@ -11,7 +12,7 @@ namespace rdrd.Scheduler
 {
 	public class ScheduledMaintenance : IJob
 	{
-		public void Execute(IJobExecutionContext context)
+		public Task Execute(IJobExecutionContext context)
 		{
 			Logger.Information("Start Maintenance RDR");
 
@@ -92,6 +93,7 @@ namespace rdrd.Scheduler
 			Logger.Information("End Remove old log files");
 			
 			Logger.Information("End Maintenance RDR");
+			return Task.CompletedTask;
 		}
 	}
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using Quartz;
 using zenmerio.rdr.common;
 using rdrd.Tools;
@@ -9,14 +10,14 @@ namespace rdrd.Scheduler
 	public class ScheduledReport : IJob
 	{
 
-		public void Execute(IJobExecutionContext context)
+		public Task Execute(IJobExecutionContext context)
 		{
 			using(var uebWrapper = new UebWrapper())
 			{
 				// Without a valid licence the report is skipped silently.
 				if (!uebWrapper.CheckRdrLicense())
 				{
-					return;
+					return Task.CompletedTask;
 				}
 			}
 
@@ -31,6 +32,7 @@ namespace rdrd.Scheduler
 			{
 				Logger.Error(ex);
 			}
+			return Task.CompletedTask;
 		}
 	}
 }
