@@ -7,6 +7,9 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Owin.Hosting;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Quartz;
+using Quartz.Impl;
+using System.Threading;
 using rdrd;
 using rdrd.DAL;
 using rdrd.Scheduler;
@@ -25,6 +28,7 @@ namespace tests
     {
         public const string Url = "http://localhost:18085/";
         public readonly HttpClient Client = new HttpClient { BaseAddress = new Uri(Url) };
+        public readonly SmtpSink Mail = new SmtpSink();
         private readonly IDisposable _host;
 
         public ApiFixture()
@@ -34,18 +38,31 @@ namespace tests
             {
                 context.Database.Migrate();
             }
-            ClearDatabase();
             AppTestsData.LoadfromFile();
             _host = WebApp.Start<Startup>(Url);
             JobScheduler.StartScheduler();
             JobScheduler.AddMaintenanceTask();
             JobScheduler.AddComplianceReport();
+            ClearDatabase();
+        }
+
+        /// <summary>Runs one of the scheduler's Quartz jobs now, as its trigger would.</summary>
+        public static void Trigger(string quartzJob)
+        {
+            new StdSchedulerFactory().GetScheduler().Result.TriggerJob(new JobKey(quartzJob)).Wait();
+        }
+
+        /// <summary>Polls until the condition holds or the time is up; answers the last result.</summary>
+        public static bool WaitUntil(Func<bool> condition, int milliseconds = 15000)
+        {
+            return SpinWait.SpinUntil(() => { if (condition()) return true; Thread.Sleep(200); return false; }, milliseconds);
         }
 
         public static void ClearDatabase()
         {
             using (var context = new RdrContext())
             {
+                context.jobs.Select(j => j.id).ToList().ForEach(JobScheduler.RemoveSchedule);
                 context.job_sessions.RemoveRange(context.job_sessions);
                 context.jobs.RemoveRange(context.jobs);
                 context.profiles.RemoveRange(context.profiles);
@@ -57,7 +74,7 @@ namespace tests
         {
             var request = new HttpRequestMessage(method, uri);
             if (body != null)
-                request.Content = new StringContent(body is string s ? s : JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+                request.Content = new StringContent(body as string ?? JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
             return Client.SendAsync(request).Result;
         }
 
@@ -82,14 +99,18 @@ namespace tests
             return (int)created["id"];
         }
 
-        public static object Profile(string name, bool compliance = true, int rpo = 60, int rto = 30, string serverType = "vmware")
+        /// <summary>A profile's JSON; without server_type when serverType is null.</summary>
+        public static JObject Profile(string name, bool compliance = true, int rpo = 60, int rto = 30, string serverType = "vmware")
         {
-            return new
+            var profile = JObject.FromObject(new
             {
                 name, server_type = serverType, appliance_network = "an", datastore_name = "ds", datastore_ref = "dsr",
                 host_name = "h", host_ref = "hr", recovery_network_name = "rn", recovery_network_ref = "rnr", server_id = "s",
                 test_network_name = "tn", test_network_ref = "tnr", is_compliance_enabled = compliance, rpo, rto
-            };
+            });
+            if (serverType == null)
+                profile.Remove("server_type");
+            return profile;
         }
 
         /// <summary>Creates a job with the given VMs (names) through the API and answers it.</summary>
@@ -105,6 +126,7 @@ namespace tests
 
         public void Dispose()
         {
+            Mail.Dispose();
             _host.Dispose();
             JobScheduler.StopScheduler();
         }
