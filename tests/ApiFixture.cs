@@ -21,28 +21,22 @@ using zenmerio.rdr.common;
 namespace tests
 {
     /// <summary>
-    /// The daemon's API started in this process as Program starts it (migration, app tests, the
-    /// OWIN host with Startup, the scheduler and its two tasks), on its own port and database.
+    /// The daemon started in this process by its own Main (migration, app tests, the API on
+    /// :8085, the scheduler with its tasks and job triggers), against the tests' database.
     /// </summary>
     public class ApiFixture : IDisposable
     {
-        public const string Url = "http://localhost:18085/";
+        public const string Url = "http://localhost:8085/";
         public readonly HttpClient Client = new HttpClient { BaseAddress = new Uri(Url) };
         public readonly SmtpSink Mail = new SmtpSink();
-        private readonly IDisposable _host;
+        private readonly Thread _daemon;
 
         public ApiFixture()
         {
-            Logger.Init(Path.Combine(Path.GetTempPath(), "rdrd-tests", "rdrd-{Date}.log"), false);
-            using (var context = new RdrContext())
-            {
-                context.Database.Migrate();
-            }
-            AppTestsData.LoadfromFile();
-            _host = WebApp.Start<Startup>(Url);
-            JobScheduler.StartScheduler();
-            JobScheduler.AddMaintenanceTask();
-            JobScheduler.AddComplianceReport();
+            // ExecuteAssembly also makes rdrd.exe the entry assembly, beside which debug traces are read.
+            _daemon = new Thread(() => AppDomain.CurrentDomain.ExecuteAssembly(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "rdrd.exe"))) { IsBackground = true };
+            _daemon.Start();
+            WaitUntil(() => { try { return Client.GetAsync("api/apptests").Result.IsSuccessStatusCode; } catch (Exception) { return false; } }, 60000);
             ClearDatabase();
         }
 
@@ -127,7 +121,8 @@ namespace tests
         public void Dispose()
         {
             Mail.Dispose();
-            _host.Dispose();
+            Client.GetAsync("api/jobs/exit").Wait();
+            _daemon.Join(30000);
             JobScheduler.StopScheduler();
         }
     }
