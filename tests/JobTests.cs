@@ -76,10 +76,10 @@ namespace tests
         {
             ApiFixture.ClearDatabase();
             var profileId = _api.CreateProfile();
-            Assert.Equal(new[] { 1, 2, 3 }, Enumerable.Range(0, 3).Select(_ => (int)_api.CreateJob(profileId, null, "vm")["id"]));
+            Assert.Equal(new[] { 1, 2, 3, 4 }, Enumerable.Range(0, 4).Select(_ => (int)_api.CreateJob(profileId, null, "vm")["id"]));
+            _api.Send(HttpMethod.Delete, "api/jobs/3");
             _api.Send(HttpMethod.Delete, "api/jobs/2");
-            Assert.Equal(2, (int)_api.CreateJob(profileId, null, "vm")["id"]);
-            Assert.Equal(4, (int)_api.CreateJob(profileId, null, "vm")["id"]);
+            Assert.Equal(new[] { 2, 3, 5 }, Enumerable.Range(0, 3).Select(_ => (int)_api.CreateJob(profileId, null, "vm")["id"]));
         }
 
         [Fact]
