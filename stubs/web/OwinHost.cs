@@ -28,15 +28,6 @@ namespace Owin
 
         public static IAppBuilder UseWebApi(this IAppBuilder app, HttpConfiguration configuration)
         {
-            if (app == null)
-            {
-                throw new ArgumentNullException(nameof(app));
-            }
-            if (configuration == null)
-            {
-                throw new ArgumentNullException(nameof(configuration));
-            }
-
             app.Properties[ConfigurationKey] = configuration;
             return app;
         }
@@ -49,11 +40,6 @@ namespace Microsoft.Owin.Hosting
     {
         public static IDisposable Start<TStartup>(string url)
         {
-            if (string.IsNullOrEmpty(url))
-            {
-                throw new ArgumentNullException(nameof(url));
-            }
-
             MethodInfo configure = typeof(TStartup).GetMethod(
                 "Configuration", BindingFlags.Public | BindingFlags.Instance, null,
                 new[] { typeof(IAppBuilder) }, null);

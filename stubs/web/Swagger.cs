@@ -27,7 +27,7 @@ namespace Swashbuckle.Application
             // Added after the attribute routes, so it answers whatever no attribute route matched.
             config.Routes.MapHttpRoute(
                 "swagger_docs", "swagger/docs/{apiVersion}", null, null,
-                new SwaggerDocsHandler(config, docsConfig));
+                new SwaggerHandler(config, docsConfig, false));
             return new SwaggerEnabledConfiguration(config, docsConfig);
         }
     }
@@ -61,9 +61,7 @@ namespace Swashbuckle.Application
             var uiConfig = new SwaggerUiConfig();
             configure?.Invoke(uiConfig);
 
-            var handler = new SwaggerUiHandler(config, docsConfig);
-            config.Routes.MapHttpRoute("swagger_ui", "swagger/ui/index", null, null, handler);
-            config.Routes.MapHttpRoute("swagger_ui_shortcut", "swagger", null, null, handler);
+            config.Routes.MapHttpRoute("swagger_ui", "swagger/ui/index", null, null, new SwaggerHandler(config, docsConfig, true));
         }
     }
 
@@ -78,16 +76,19 @@ namespace Swashbuckle.Application
         }
     }
 
-    // Answers swagger/docs/{apiVersion} with the Swagger 2.0 document for the configured version.
-    internal sealed class SwaggerDocsHandler : HttpMessageHandler
+    // Answers swagger/docs/{apiVersion} with the Swagger 2.0 document for the configured version,
+    // or, for the UI, swagger/ui/index with a plain page listing every operation of that document.
+    internal sealed class SwaggerHandler : HttpMessageHandler
     {
         private readonly HttpConfiguration config;
         private readonly SwaggerDocsConfig docsConfig;
+        private readonly bool ui;
 
-        public SwaggerDocsHandler(HttpConfiguration config, SwaggerDocsConfig docsConfig)
+        public SwaggerHandler(HttpConfiguration config, SwaggerDocsConfig docsConfig, bool ui)
         {
             this.config = config;
             this.docsConfig = docsConfig;
+            this.ui = ui;
         }
 
         protected override Task<HttpResponseMessage> SendAsync(
@@ -95,7 +96,7 @@ namespace Swashbuckle.Application
         {
             object apiVersion;
             request.GetRouteData().Values.TryGetValue("apiVersion", out apiVersion);
-            if (!string.Equals(apiVersion as string, docsConfig.Version, StringComparison.Ordinal))
+            if (!ui && !string.Equals(apiVersion as string, docsConfig.Version, StringComparison.Ordinal))
             {
                 return Task.FromResult(request.CreateErrorResponse(
                     HttpStatusCode.NotFound, "Unknown API version: " + apiVersion));
@@ -104,29 +105,15 @@ namespace Swashbuckle.Application
             JObject document = SwaggerDocument.Build(config, docsConfig, request.RequestUri.Authority);
             var response = new HttpResponseMessage(HttpStatusCode.OK)
             {
-                Content = new StringContent(
-                    document.ToString(Formatting.Indented), Encoding.UTF8, "application/json")
+                Content = ui
+                    ? new StringContent(Page(document), Encoding.UTF8, "text/html")
+                    : new StringContent(document.ToString(Formatting.Indented), Encoding.UTF8, "application/json")
             };
             return Task.FromResult(response);
         }
-    }
 
-    // Answers swagger/ui/index with a plain page listing every operation of the document.
-    internal sealed class SwaggerUiHandler : HttpMessageHandler
-    {
-        private readonly HttpConfiguration config;
-        private readonly SwaggerDocsConfig docsConfig;
-
-        public SwaggerUiHandler(HttpConfiguration config, SwaggerDocsConfig docsConfig)
+        private string Page(JObject document)
         {
-            this.config = config;
-            this.docsConfig = docsConfig;
-        }
-
-        protected override Task<HttpResponseMessage> SendAsync(
-            HttpRequestMessage request, CancellationToken cancellationToken)
-        {
-            JObject document = SwaggerDocument.Build(config, docsConfig, request.RequestUri.Authority);
             string title = WebUtility.HtmlEncode(docsConfig.Title + " " + docsConfig.Version);
             string docsUrl = WebUtility.HtmlEncode("/swagger/docs/" + Uri.EscapeDataString(docsConfig.Version));
 
@@ -149,12 +136,7 @@ namespace Swashbuckle.Application
             html.AppendLine("</ul>");
             html.AppendLine("</body>");
             html.AppendLine("</html>");
-
-            var response = new HttpResponseMessage(HttpStatusCode.OK)
-            {
-                Content = new StringContent(html.ToString(), Encoding.UTF8, "text/html")
-            };
-            return Task.FromResult(response);
+            return html.ToString();
         }
     }
 
@@ -258,41 +240,8 @@ namespace Swashbuckle.Application
 
         private static string SimpleType(Type type, out string format)
         {
-            format = null;
-            if (type == typeof(int) || type == typeof(short) || type == typeof(byte)
-                || type == typeof(sbyte) || type == typeof(ushort))
-            {
-                format = "int32";
-                return "integer";
-            }
-            if (type == typeof(long) || type == typeof(uint) || type == typeof(ulong))
-            {
-                format = "int64";
-                return "integer";
-            }
-            if (type == typeof(float))
-            {
-                format = "float";
-                return "number";
-            }
-            if (type == typeof(double) || type == typeof(decimal))
-            {
-                format = "double";
-                return "number";
-            }
-            if (type == typeof(bool))
-            {
-                return "boolean";
-            }
-            if (type == typeof(DateTime) || type == typeof(DateTimeOffset))
-            {
-                format = "date-time";
-            }
-            else if (type == typeof(Guid))
-            {
-                format = "uuid";
-            }
-            return "string";
+            format = type == typeof(int) ? "int32" : type == typeof(long) ? "int64" : type == typeof(DateTime) ? "date-time" : null;
+            return type == typeof(int) || type == typeof(long) ? "integer" : type == typeof(bool) ? "boolean" : "string";
         }
     }
 }
