@@ -15,6 +15,8 @@ using rdrd.DAL;
 using rdrd.Scheduler;
 using Xunit;
 using zenmerio.rdr.common;
+using zenmerio.rdr.domain.models;
+using System.Collections.Generic;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -31,13 +33,36 @@ namespace tests
         public readonly SmtpSink Mail = new SmtpSink();
         private readonly Thread _daemon;
 
+        /// <summary>The scheduler's triggers right after the start (trigger name → next run).</summary>
+        public readonly Dictionary<string, string> StartTriggers;
+
         public ApiFixture()
         {
+            SeedScheduledJobs();
             // ExecuteAssembly also makes rdrd.exe the entry assembly, beside which debug traces are read.
             _daemon = new Thread(() => AppDomain.CurrentDomain.ExecuteAssembly(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "rdrd.exe"))) { IsBackground = true };
             _daemon.Start();
-            WaitUntil(() => { try { return Client.GetAsync("api/apptests").Result.IsSuccessStatusCode; } catch (Exception) { return false; } }, 60000);
+            // Main serves the API before it starts the scheduler and adds the job triggers.
+            WaitUntil(() => { try { return JobScheduler.GetNextRunTime().Count > 2; } catch (Exception) { return false; } }, 60000);
+            StartTriggers = JobScheduler.GetNextRunTime();
             ClearDatabase();
+        }
+
+        /// <summary>Jobs 1 (enabled) and 2 (disabled), each with a schedule, for the start to find.</summary>
+        private static void SeedScheduledJobs()
+        {
+            using (var context = new RdrContext())
+            {
+                context.Database.Migrate();
+                context.job_sessions.RemoveRange(context.job_sessions);
+                context.jobs.RemoveRange(context.jobs);
+                context.SaveChanges();
+                var profile = Profile("seeded").ToObject<profile>();
+                var days = DateTime.Today.AddDays(1).DayOfWeek.ToString();
+                context.jobs.Add(new job { id = 1, name = "enabled", profile = profile, is_enabled = true, schedule = new schedule { days_of_week = days } });
+                context.jobs.Add(new job { id = 2, name = "disabled", profile = profile, schedule = new schedule { days_of_week = days } });
+                context.SaveChanges();
+            }
         }
 
         /// <summary>Runs one of the scheduler's Quartz jobs now, as its trigger would.</summary>

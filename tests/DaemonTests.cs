@@ -61,6 +61,12 @@ namespace tests
         }
 
         [Fact]
+        public void Start_adds_the_nightly_tasks_and_a_trigger_for_each_enabled_job_with_a_schedule()
+        {
+            Assert.Equal(new[] { "1", "MaintenanceRdr", "ReportRdr" }, _api.StartTriggers.Keys.OrderBy(k => k));
+        }
+
+        [Fact]
         public void Error_answers_follow_the_exception_type()
         {
             var unknown = _api.Send(HttpMethod.Get, "api/jobs/exception");
