@@ -4,13 +4,11 @@ using System.Linq;
 using System.Net.Http;
 using System.Text;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Owin.Hosting;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Quartz;
 using Quartz.Impl;
 using System.Threading;
-using rdrd;
 using rdrd.DAL;
 using rdrd.Scheduler;
 using Xunit;
@@ -54,9 +52,7 @@ namespace tests
             using (var context = new RdrContext())
             {
                 context.Database.Migrate();
-                context.job_sessions.RemoveRange(context.job_sessions);
-                context.jobs.RemoveRange(context.jobs);
-                context.SaveChanges();
+                RemoveRows(context);
                 var profile = Profile("seeded").ToObject<profile>();
                 var days = DateTime.Today.AddDays(1).DayOfWeek.ToString();
                 context.jobs.Add(new job { id = 1, name = "enabled", profile = profile, is_enabled = true, schedule = new schedule { days_of_week = days } });
@@ -82,11 +78,22 @@ namespace tests
             using (var context = new RdrContext())
             {
                 context.jobs.Select(j => j.id).ToList().ForEach(JobScheduler.RemoveSchedule);
-                context.job_sessions.RemoveRange(context.job_sessions);
-                context.jobs.RemoveRange(context.jobs);
-                context.profiles.RemoveRange(context.profiles);
-                context.SaveChanges();
+                RemoveRows(context);
             }
+        }
+
+        private static void RemoveRows(RdrContext context)
+        {
+            context.job_sessions.RemoveRange(context.job_sessions);
+            context.jobs.RemoveRange(context.jobs);
+            context.profiles.RemoveRange(context.profiles);
+            context.SaveChanges();
+        }
+
+        /// <summary>A weekly schedule on tomorrow's day, so that it never fires during the tests.</summary>
+        public static object Weekly(string days = null, string time = "22:30")
+        {
+            return new { days_of_week = days ?? DateTime.Today.AddDays(1).DayOfWeek.ToString(), start_time = "2020-01-01T" + time + ":00", end_time = "2020-01-01T23:00:00" };
         }
 
         public HttpResponseMessage Send(HttpMethod method, string uri, object body = null)

@@ -18,12 +18,6 @@ namespace tests
             _api = api;
         }
 
-        /// <summary>A weekly schedule on tomorrow's day, so that it never fires during the tests.</summary>
-        private static object Weekly(string days = null, string time = "22:30")
-        {
-            return new { days_of_week = days ?? DateTime.Today.AddDays(1).DayOfWeek.ToString(), start_time = "2020-01-01T" + time + ":00", end_time = "2020-01-01T23:00:00" };
-        }
-
         private string NextRunTime(int jobId)
         {
             return (string)_api.Get("api/jobs").First(j => (int)j["id"] == jobId)["next_run_time"];
@@ -35,7 +29,7 @@ namespace tests
             var profileId = _api.CreateProfile();
             var job = JObject.FromObject(new
             {
-                name = "replicate", profile_id = profileId, is_enabled = true, schedule = Weekly(),
+                name = "replicate", profile_id = profileId, is_enabled = true, schedule = ApiFixture.Weekly(),
                 vms = new object[]
                 {
                     new { name = "db", vm_ips = new[] { new { ip_addr = "192.0.2.10" } },
@@ -85,7 +79,7 @@ namespace tests
         [Fact]
         public void Disable_removes_the_trigger_and_enable_adds_it_again()
         {
-            var id = (int)_api.CreateJob(_api.CreateProfile(), Weekly(), "vm")["id"];
+            var id = (int)_api.CreateJob(_api.CreateProfile(), ApiFixture.Weekly(), "vm")["id"];
             Assert.NotNull(NextRunTime(id));
 
             Assert.Equal("\"Disable OK\"", _api.Text(HttpMethod.Get, $"api/jobs/{id}/disable"));
@@ -130,7 +124,7 @@ namespace tests
         public void Scheduled_tasks_list_each_schedule_with_its_summary_and_next_run()
         {
             var tomorrow = DateTime.Today.AddDays(1).DayOfWeek.ToString();
-            var weekly = (int)_api.CreateJob(_api.CreateProfile(), Weekly(), "vm")["id"];
+            var weekly = (int)_api.CreateJob(_api.CreateProfile(), ApiFixture.Weekly(), "vm")["id"];
             var interval = (int)_api.CreateJob(_api.CreateProfile(),
                 new { days_of_week = tomorrow, is_interval = true, interval_unit = "Minutes", interval_value = 15, start_time = "2020-01-01T08:00:00", end_time = "2020-01-01T18:00:00" }, "vm")["id"];
 
@@ -146,18 +140,18 @@ namespace tests
         {
             var profileId = _api.CreateProfile();
             // " Monday" carries a space and is dropped, so only Sunday stays.
-            var sunday = (int)_api.CreateJob(profileId, Weekly("Sunday, Monday", "10:00"), "vm")["id"];
+            var sunday = (int)_api.CreateJob(profileId, ApiFixture.Weekly("Sunday, Monday", "10:00"), "vm")["id"];
             var next = DateTime.Parse(NextRunTime(sunday));
             Assert.Equal(DayOfWeek.Sunday, next.DayOfWeek);
             Assert.Equal(new TimeSpan(10, 0, 0), next.TimeOfDay);
             Assert.InRange(next - DateTime.Now, TimeSpan.Zero, TimeSpan.FromDays(7));
 
-            var everyDay = (int)_api.CreateJob(profileId, Weekly("*", "03:15"), "vm")["id"];
+            var everyDay = (int)_api.CreateJob(profileId, ApiFixture.Weekly("*", "03:15"), "vm")["id"];
             next = DateTime.Parse(NextRunTime(everyDay));
             Assert.Equal(new TimeSpan(3, 15, 0), next.TimeOfDay);
             Assert.InRange(next - DateTime.Now, TimeSpan.Zero, TimeSpan.FromDays(1));
 
-            var noDays = (int)_api.CreateJob(profileId, Weekly(""), "vm")["id"];
+            var noDays = (int)_api.CreateJob(profileId, ApiFixture.Weekly(""), "vm")["id"];
             Assert.Null(NextRunTime(noDays));
 
             var twoHours = (int)_api.CreateJob(profileId,

@@ -104,8 +104,7 @@ namespace tests
         [Fact]
         public void Schedule_trigger_runs_the_job_as_scheduled()
         {
-            var id = (int)_api.CreateJob(_api.CreateProfile(),
-                new { days_of_week = DateTime.Today.AddDays(1).DayOfWeek.ToString(), start_time = "2020-01-01T22:30:00", end_time = "2020-01-01T23:00:00" }, "vm")["id"];
+            var id = (int)_api.CreateJob(_api.CreateProfile(), ApiFixture.Weekly(), "vm")["id"];
 
             ApiFixture.Trigger("job_" + id);
 

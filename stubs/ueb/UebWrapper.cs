@@ -21,21 +21,13 @@ namespace zenmerio.rdr.ueb
 {
     public class UebWrapper : IDisposable
     {
-        private readonly string host;
-        private readonly int port;
-        private readonly string user;
-        private readonly string password;
-
         public UebWrapper()
         {
         }
 
+        // The appliance's address and login are not used: the stand-in answers from appSettings.
         public UebWrapper(string host, int port, string user, string password)
         {
-            this.host = host;
-            this.port = port;
-            this.user = user;
-            this.password = password;
         }
 
         // The licence server's stand-in always refuses.
