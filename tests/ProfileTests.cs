@@ -39,7 +39,7 @@ namespace tests
         }
 
         [Fact]
-        public void Profile_checks_name_server_type_required_fields_and_compliance_limits()
+        public void Profile_checks_name_server_type_and_required_fields()
         {
             _api.Send(HttpMethod.Post, "api/profile", ApiFixture.Profile("silver"));
             var duplicate = _api.Send(HttpMethod.Post, "api/profile", ApiFixture.Profile("silver"));
@@ -50,10 +50,6 @@ namespace tests
             Assert.Contains("server_type is required", noServerType.Content.ReadAsStringAsync().Result);
             Assert.Equal(HttpStatusCode.NotAcceptable, _api.Send(HttpMethod.Post, "api/profile", ApiFixture.Profile("bronze", serverType: "7")).StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, _api.Send(HttpMethod.Post, "api/profile", "{\"name\":\"bronze\",\"server_type\":\"hyperv\"}").StatusCode);
-
-            Assert.Equal(HttpStatusCode.NotAcceptable, _api.Send(HttpMethod.Post, "api/profile", ApiFixture.Profile("bronze", rto: 0)).StatusCode);
-            Assert.Equal(HttpStatusCode.NotAcceptable, _api.Send(HttpMethod.Post, "api/profile", ApiFixture.Profile("bronze", rpo: 0)).StatusCode);
-            Assert.Equal(HttpStatusCode.Created, _api.Send(HttpMethod.Post, "api/profile", ApiFixture.Profile("bronze", compliance: false, rpo: 0, rto: 0)).StatusCode);
         }
     }
 }

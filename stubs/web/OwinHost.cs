@@ -43,11 +43,6 @@ namespace Microsoft.Owin.Hosting
             MethodInfo configure = typeof(TStartup).GetMethod(
                 "Configuration", BindingFlags.Public | BindingFlags.Instance, null,
                 new[] { typeof(IAppBuilder) }, null);
-            if (configure == null)
-            {
-                throw new InvalidOperationException(
-                    typeof(TStartup).FullName + " has no public Configuration(IAppBuilder) method.");
-            }
 
             var builder = new AppBuilder();
             object startup = Activator.CreateInstance(typeof(TStartup));
@@ -61,15 +56,8 @@ namespace Microsoft.Owin.Hosting
                 throw;
             }
 
-            object configuration;
-            builder.Properties.TryGetValue(WebApiAppBuilderExtensions.ConfigurationKey, out configuration);
-            if (!(configuration is HttpConfiguration))
-            {
-                throw new InvalidOperationException(
-                    typeof(TStartup).FullName + ".Configuration did not call UseWebApi.");
-            }
-
-            return new ListenerHost((HttpConfiguration)configuration, url.EndsWith("/") ? url : url + "/");
+            var configuration = (HttpConfiguration)builder.Properties[WebApiAppBuilderExtensions.ConfigurationKey];
+            return new ListenerHost(configuration, url.EndsWith("/") ? url : url + "/");
         }
 
         private sealed class AppBuilder : IAppBuilder

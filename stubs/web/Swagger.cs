@@ -67,12 +67,9 @@ namespace Swashbuckle.Application
 
     public class SwaggerUiConfig
     {
-        // Recorded only: the page has no validator badge.
-        internal bool ValidatorDisabled { get; private set; }
-
+        // Nothing to store: the page has no validator badge.
         public void DisableValidator()
         {
-            ValidatorDisabled = true;
         }
     }
 

@@ -44,18 +44,13 @@ namespace zenmerio.rdr.domain.models
         public int version { get; set; }
 
         /// <summary>
-        /// Throws ArgumentException (answered 406) when the profile cannot be stored.
+        /// Throws ArgumentException (answered 406) when server_type is not a defined ServerType.
         /// </summary>
         public bool IsValid()
         {
             if (!Enum.IsDefined(typeof(ServerType), server_type))
             {
                 throw new ArgumentException($"server_type '{server_type}' is not valid, it must be vmware or hyperv");
-            }
-
-            if (is_compliance_enabled && (rpo <= 0 || rto <= 0))
-            {
-                throw new ArgumentException("rpo and rto must be greater than 0 when compliance is enabled");
             }
 
             return true;
