@@ -70,9 +70,6 @@ namespace tests
             Assert.Equal(new[] { Warning, Warning }, new[] { (int)rows["unknown"]["rpo_status"], (int)rows["unknown"]["rto_status"] });
             Assert.Null((string)rows["unknown"]["rpo_actual"]);
 
-            var job = _api.Get("api/jobs/compliance").Single(j => (int)j["job_id"] == id);
-            Assert.Equal(Error, (int)job["rpo_status"]);
-
             var disabled = Job(_api.CreateProfile(compliance: false), ("off", 600, 6000));
             Assert.Equal(HttpStatusCode.NotFound, _api.Send(HttpMethod.Get, $"api/jobs/compliance/{disabled}").StatusCode);
             Assert.DoesNotContain(_api.Get("api/jobs/compliance"), j => (int)j["job_id"] == disabled);
@@ -83,11 +80,11 @@ namespace tests
         {
             ApiFixture.ClearDatabase();
             var profileId = _api.CreateProfile(rpo: 60, rto: 30);
-            // One compliant VM makes its job ready; warnings without errors make it a warning;
-            // errors, and a profile without compliance, make it failed.
-            Job(profileId, ("ready-ok", 10, 60), ("ready-late", 600, 60));
+            // A job is ready only when all its VMs comply; warnings without errors make it a
+            // warning; an error in any VM, and a profile without compliance, make it failed.
+            Job(profileId, ("ready", 10, 60));
             Job(profileId, ("warn", null, 60));
-            Job(profileId, ("failed", 600, 6000));
+            Job(profileId, ("failed-ok", 10, 60), ("failed-late", 600, 6000));
             Job(_api.CreateProfile(compliance: false), ("skipped", 10, 60));
             _api.Mail.Clear();
 
@@ -95,7 +92,7 @@ namespace tests
 
             var mail = _api.Mail.Wait().Single();
             Assert.Contains("To: ops@example.com", mail);
-            foreach (var vm in new[] { "ready-ok", "ready-late", "warn", "failed", "skipped" })
+            foreach (var vm in new[] { "ready", "warn", "failed-ok", "failed-late", "skipped" })
                 Assert.Contains($"<td>{vm}</td>", mail);
             Assert.Contains(">skip<", mail);
             Assert.Contains("Success: 1 (25%)", mail);

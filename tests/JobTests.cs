@@ -59,6 +59,10 @@ namespace tests
             read = _api.Get($"api/jobs/{id}");
             Assert.Equal("replicate-2", (string)read["name"]);
             Assert.Equal(new[] { "app", "db" }, read["vms"].Select(v => (string)v["name"]).OrderBy(n => n));
+            Assert.NotNull((string)read["next_run_time"]);
+            job["is_enabled"] = false;
+            Assert.Equal(HttpStatusCode.OK, _api.Send(HttpMethod.Put, "api/jobs", job).StatusCode);
+            Assert.Null(NextRunTime(id));
 
             Assert.Equal(HttpStatusCode.OK, _api.Send(HttpMethod.Delete, $"api/jobs/{id}").StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, _api.Send(HttpMethod.Get, $"api/jobs/{id}").StatusCode);
@@ -79,15 +83,16 @@ namespace tests
         [Fact]
         public void Disable_removes_the_trigger_and_enable_adds_it_again()
         {
-            var id = (int)_api.CreateJob(_api.CreateProfile(), ApiFixture.Weekly(), "vm")["id"];
+            var id = (int)_api.Json(HttpMethod.Post, "api/jobs", new { name = "dormant", profile_id = _api.CreateProfile(), is_enabled = false, schedule = ApiFixture.Weekly() })["id"];
+            Assert.Null(NextRunTime(id));
+
+            Assert.Equal("\"Enable OK\"", _api.Text(HttpMethod.Get, $"api/jobs/{id}/enable"));
             Assert.NotNull(NextRunTime(id));
+            Assert.True((bool)_api.Get($"api/jobs/{id}")["is_enabled"]);
 
             Assert.Equal("\"Disable OK\"", _api.Text(HttpMethod.Get, $"api/jobs/{id}/disable"));
             Assert.Null(NextRunTime(id));
             Assert.False((bool)_api.Get($"api/jobs/{id}")["is_enabled"]);
-
-            Assert.Equal("\"Enable OK\"", _api.Text(HttpMethod.Get, $"api/jobs/{id}/enable"));
-            Assert.NotNull(NextRunTime(id));
         }
 
         [Fact]
@@ -127,12 +132,16 @@ namespace tests
             var weekly = (int)_api.CreateJob(_api.CreateProfile(), ApiFixture.Weekly(), "vm")["id"];
             var interval = (int)_api.CreateJob(_api.CreateProfile(),
                 new { days_of_week = tomorrow, is_interval = true, interval_unit = "Minutes", interval_value = 15, start_time = "2020-01-01T08:00:00", end_time = "2020-01-01T18:00:00" }, "vm")["id"];
+            _api.Send(HttpMethod.Get, $"api/jobs/{interval}/disable");
 
             var tasks = _api.Get("api/jobs/scheduledtasks");
             var weeklyTask = tasks.First(t => (int)t["JobId"] == weekly);
             Assert.Equal(tomorrow + " at 22:30", (string)weeklyTask["Summary"]);
             Assert.Equal(NextRunTime(weekly), (string)weeklyTask["NextRunTime"]);
-            Assert.Equal($"{tomorrow} every 15 Minutes from 08:00 to 18:00", (string)tasks.First(t => (int)t["JobId"] == interval)["Summary"]);
+            Assert.True((bool)weeklyTask["Enabled"]);
+            var intervalTask = tasks.First(t => (int)t["JobId"] == interval);
+            Assert.Equal($"{tomorrow} every 15 Minutes from 08:00 to 18:00", (string)intervalTask["Summary"]);
+            Assert.False((bool)intervalTask["Enabled"]);
         }
 
         [Fact]

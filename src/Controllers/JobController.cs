@@ -131,7 +131,7 @@ namespace rdrd.Controllers
                 _context.SaveChanges();
                 _context.jobs.Add(job);
                 if (job.schedule != null)
-                    if (job.schedule != null)
+                    if (job.is_enabled)
                         Scheduler.JobScheduler.AddJobSchedule(job.id, job.schedule);
                 _context.SaveChanges();
                 ts.Complete();
@@ -164,7 +164,7 @@ namespace rdrd.Controllers
 
             ManageJobsID.CreateJob(job, _context);
 
-            if (job.schedule != null)
+            if (job.schedule != null && job.is_enabled)
                 Scheduler.JobScheduler.AddJobSchedule(job.id, job.schedule);
             return Request.CreateResponse(HttpStatusCode.Created, job);
         }
@@ -257,7 +257,7 @@ namespace rdrd.Controllers
                 var fi = schedules.FirstOrDefault(x => f.id.ToString(CultureInfo.InvariantCulture) == x.Key);
                 jobScheduledList.Add(new JobScheduledDto
                 {
-                    Enabled = f.is_interval,
+                    Enabled = f.job.is_enabled,
                     JobId = f.job.id,
                     JobName = f.job.name,
                     NextRunTime = fi.Value,

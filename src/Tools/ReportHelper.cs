@@ -163,9 +163,8 @@ namespace rdrd.Tools
 
             foreach (var vmsGroupByJob in complianceVmsGroupedByJob)
             {
-                // "Any" makes a single fully successful VM mark the whole job as successful, even
-                // when its other VMs failed.
-                if (vmsGroupByJob.Any(a => a.rpo_status == JobResult.Success && a.rto_status == JobResult.Success))
+                // A job is successful only when every one of its VMs is within both limits.
+                if (vmsGroupByJob.All(a => a.rpo_status == JobResult.Success && a.rto_status == JobResult.Success))
                 {
                     complianceJobsReport.Success++;
                 }

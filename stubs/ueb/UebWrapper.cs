@@ -2,11 +2,12 @@
 // project does not rebuild). This is a stand-in, not the real wrapper.
 //
 // The licence check always refuses. Everything else is read from appSettings of
-// the running program:
+// the running program; the SMTP configuration is always answered, since the
+// appliance's SMTP relay is this machine:
 //   ueb.smtp.server     SMTP server (default "localhost")
 //   ueb.smtp.user       SMTP user
 //   ueb.smtp.password   SMTP password
-//   ueb.smtp.recipient  recipients, space-separated (-> Bp); unset/empty = no SMTP configuration
+//   ueb.smtp.recipient  recipients, space-separated (-> Bp); unset/empty = Bp empty
 //   ueb.smtp.failure    failure recipients (-> Failure)
 //   ueb.smtp.schedule   schedule recipients (-> Schedule)
 //   ueb.smtp.authinfo   "true"/"false" (-> Authinfo, default false)
@@ -60,12 +61,6 @@ namespace zenmerio.rdr.ueb
 
         public UEBSmtp GetSmtpConfiguration()
         {
-            string recipient = Setting("ueb.smtp.recipient");
-            if (recipient == null)
-            {
-                return null;
-            }
-
             bool authinfo;
             bool.TryParse(Setting("ueb.smtp.authinfo"), out authinfo);
 
@@ -74,7 +69,7 @@ namespace zenmerio.rdr.ueb
                 Smtp = Setting("ueb.smtp.server") ?? "localhost",
                 User = Setting("ueb.smtp.user"),
                 Password = Setting("ueb.smtp.password"),
-                Bp = recipient,
+                Bp = Setting("ueb.smtp.recipient"),
                 Failure = Setting("ueb.smtp.failure"),
                 Schedule = Setting("ueb.smtp.schedule"),
                 Authinfo = authinfo
