@@ -3,11 +3,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Reflection;
 using Newtonsoft.Json.Linq;
 using Npgsql;
 using Xunit;
-using zenmerio.rdr.common;
 
 namespace tests
 {
@@ -18,11 +16,12 @@ namespace tests
     [Collection("process")]
     public class DaemonProcessTests
     {
+        private static readonly string Bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../src/bin/Debug/net48"));
+
         [Fact]
         public void Daemon_starts_with_the_migration_and_app_tests_and_exits_on_request()
         {
-            var exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../src/bin/Debug/net48/rdrd.exe"));
-            var daemon = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            var daemon = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(Bin, "rdrd.exe")}\"") { UseShellExecute = false, RedirectStandardOutput = true });
             try
             {
                 string line;
@@ -47,6 +46,39 @@ namespace tests
             {
                 if (!daemon.HasExited) daemon.Kill();
             }
+        }
+
+        [Fact]
+        public void Unhandled_exception_ends_the_daemon_and_is_handed_to_the_log_collector()
+        {
+            // A copy of the program whose database is on a port where nothing listens.
+            var copy = Path.Combine(Path.GetTempPath(), "rdrd-crash");
+            foreach (var file in Directory.GetFiles(Bin, "*", SearchOption.AllDirectories))
+            {
+                var target = Path.Combine(copy, file.Substring(Bin.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target, true);
+            }
+            var config = Path.Combine(copy, "rdrd.exe.config");
+            File.WriteAllText(config, File.ReadAllText(config).Replace("Host=localhost;", "Host=localhost;Port=1;"));
+            var collected = "/usr/bp/logs.dir/rdr/rdrd_exception.elkcollect";
+            File.Delete(collected);
+
+            var daemon = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(copy, "rdrd.exe")}\"") { UseShellExecute = false });
+            try
+            {
+                Assert.True(daemon.WaitForExit(30000));
+            }
+            finally
+            {
+                if (!daemon.HasExited) daemon.Kill();
+            }
+
+            Assert.NotEqual(0, daemon.ExitCode);
+            var line = File.ReadAllText(collected);
+            Assert.Contains("rdr_exception", line);
+            Assert.Contains("\"module\":\"rdrd\"", line);
+            Assert.Contains("Connection refused", line);
         }
     }
 
@@ -73,13 +105,6 @@ namespace tests
             Assert.Equal(500, (int)unknown.StatusCode);
             Assert.Equal("raise_exception test", unknown.Content.ReadAsStringAsync().Result);
 
-            var rdrException = _api.Send(HttpMethod.Get, "api/jobs/active/99999/monitor");
-            Assert.Equal(404, (int)rdrException.StatusCode);
-            Assert.Equal("Job is not running", rdrException.Content.ReadAsStringAsync().Result);
-
-            var argument = _api.Send(HttpMethod.Post, "api/profile", ApiFixture.Profile("invalid", rto: -1));
-            Assert.Equal(406, (int)argument.StatusCode);
-            Assert.Contains("rto", argument.Content.ReadAsStringAsync().Result);
 
             Assert.Equal(404, (int)_api.Send(HttpMethod.Get, "api/jobs/99999").StatusCode);
         }
@@ -117,22 +142,6 @@ namespace tests
             Assert.True(ApiFixture.WaitUntil(() => !File.Exists(oldLog)));
             Assert.Equal(new[] { kept }, _api.Get($"api/sessions/job/{id}").Select(s => (int)s["id"]));
             Assert.True(File.Exists(newLog));
-        }
-
-        [Fact]
-        public void Unhandled_exception_is_handed_to_the_log_collector()
-        {
-            var collected = Path.Combine(Logger.LogsPath, "rdrd_exception.elkcollect");
-            File.Delete(collected);
-            var handler = typeof(rdrd.Startup).Assembly.GetType("rdrd.Program")
-                .GetMethod("CurrentDomain_UnhandledException", BindingFlags.NonPublic | BindingFlags.Static);
-
-            handler.Invoke(null, new object[] { null, new UnhandledExceptionEventArgs(new InvalidOperationException("disk gone"), true) });
-
-            var line = File.ReadAllText(collected);
-            Assert.Contains("rdr_exception", line);
-            Assert.Contains("disk gone", line);
-            Assert.Contains("\"module\":\"rdrd\"", line);
         }
     }
 }

@@ -85,8 +85,9 @@ namespace tests
                 var second = _api.Send(HttpMethod.Get, $"api/jobs/{id}/test");
                 Assert.Equal(HttpStatusCode.Conflict, second.StatusCode);
                 Assert.Equal("Job is already running", second.Content.ReadAsStringAsync().Result);
-                var posted = _api.Json(HttpMethod.Post, "api/sessions", new { job_id = id, result = "Running", start_time = "2020-01-01T00:00:00" });
-                Assert.All(Sessions(id), s => Assert.Equal((int)posted["result"], (int)s["result"]));
+                var refused = Sessions(id).Single();
+                Assert.Equal(5, (int)refused["result"]);
+                Assert.Equal(1, (int)refused["operation"]);
 
                 Assert.Equal(HttpStatusCode.OK, _api.Send(HttpMethod.Get, $"api/jobs/active/{id}/cancel").StatusCode);
                 Assert.True(runner.WaitForExit(15000));

@@ -52,6 +52,9 @@ namespace tests
             Assert.Null(brief[0]["detail"]);
             var full = _api.Get("api/sessions?start_date=2021-03-01&end_date=2021-03-02&limit=1&is_all_properties=true");
             Assert.Equal("{}", (string)full.Single()["detail"]);
+
+            foreach (var outside in new[] { "../../../../../../etc/hostname", "/etc/hostname" })
+                Assert.Equal("\"\"", _api.Text(HttpMethod.Get, $"api/sessions/debugtrace/{Post(id, "2021-02-01T10:00:00", trace: outside)}"));
         }
 
         [Fact]
