@@ -45,6 +45,7 @@ namespace tests
             Assert.Equal(new[] { first, last }, _api.Get($"api/sessions/job/{id}").Select(s => (int)s["id"]).OrderBy(s => s));
             Assert.Equal(last, (int)_api.Get($"api/sessions/job/{id}/last")["id"]);
             Assert.Equal("\"step 1 done\"", _api.Text(HttpMethod.Get, $"api/sessions/debugtrace/{first}"));
+            Assert.Equal("\"\"", _api.Text(HttpMethod.Get, $"api/sessions/debugtrace/{last}"));
 
             var brief = _api.Get("api/sessions?start_date=2021-03-01&end_date=2021-03-02");
             Assert.Equal(new[] { last, first }, brief.Select(s => (int)s["id"]));

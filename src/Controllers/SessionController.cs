@@ -105,6 +105,10 @@ namespace rdrd.Controllers {
         }
 
         private string StringDebugtrace(string path) {
+            // A session with no trace path, as JobManager records its own, has no trace to read.
+            if (string.IsNullOrEmpty(path)) {
+                return string.Empty;
+            }
             // Resolves against the entry assembly's folder, falling back to "/" when it has no
             // directory part.
             var baseDir = Path.GetFullPath(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) ?? "/");
