@@ -130,7 +130,7 @@ namespace tests
             var id = (int)_api.CreateJob(_api.CreateProfile(), null, "vm")["id"];
             var old = (int)_api.Json(HttpMethod.Post, "api/sessions", new { job_id = id, start_time = DateTime.Today.AddDays(-31) })["id"];
             var kept = (int)_api.Json(HttpMethod.Post, "api/sessions", new { job_id = id, start_time = DateTime.Today.AddDays(-29) })["id"];
-            var logs = Directory.CreateDirectory(Path.Combine(Environment.CurrentDirectory, "logs")).FullName;
+            var logs = zenmerio.rdr.common.Logger.LogsPath;
             var oldLog = Path.Combine(logs, "old.log");
             var newLog = Path.Combine(logs, "new.log");
             File.WriteAllText(oldLog, "old");

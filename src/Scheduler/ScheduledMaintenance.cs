@@ -61,9 +61,8 @@ namespace rdrd.Scheduler
 			try
 			{
 
-				// This path is built from the current directory, not from the log path chosen in
-				// Main, so on Unix it may not be the live log folder.
-				string logDirPath = Environment.CurrentDirectory + "/logs/";
+				// The log folder chosen in Main and handed to Logger.Init.
+				string logDirPath = Logger.LogsPath + "/";
 				logDirPath = logDirPath.Replace(@"/_Stateless", @"");
 
 				if (Directory.Exists(logDirPath))
