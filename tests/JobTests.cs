@@ -3,7 +3,9 @@ using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Linq;
+using rdrd.DAL;
 using Xunit;
 
 namespace tests
@@ -123,6 +125,23 @@ namespace tests
             var stored = _api.Get($"api/jobs/{job["id"]}")["vms"][0];
             Assert.Equal(new DateTime(2026, 1, 2, 3, 4, 5), (DateTime)stored["last_rp"]);
             Assert.Equal(123, (long)stored["last_rt"]);
+
+            // A save that the database refuses is answered as an error and stores nothing.
+            using (var context = new RdrContext())
+            {
+                context.Database.ExecuteSqlRaw("ALTER TABLE vm ADD CONSTRAINT refused_rt CHECK (last_rt <> -1) NOT VALID");
+                try
+                {
+                    answer = _api.Send(HttpMethod.Put, "api/jobs/updatecompliance",
+                        new { id = (int)job["id"], name = "x", vms = new[] { new { id = vm, name = "vm1", last_rp = "2026-05-06T07:08:09", last_rt = -1 } } });
+                }
+                finally
+                {
+                    context.Database.ExecuteSqlRaw("ALTER TABLE vm DROP CONSTRAINT refused_rt");
+                }
+            }
+            Assert.Equal(HttpStatusCode.InternalServerError, answer.StatusCode);
+            Assert.Equal(123, (long)_api.Get($"api/jobs/{job["id"]}")["vms"][0]["last_rt"]);
         }
 
         [Fact]

@@ -109,9 +109,6 @@ namespace rdrd.Controllers
                     f.vm_tests = _context.vm_tests.Include(x => x.vm_test_params).Where(w => w.vm_id == f.id).ToList();
                 });
 
-                if (trackedjob.schedule != null)
-                    Scheduler.JobScheduler.RemoveSchedule(job.id);
-
                 job.status = trackedjob.status;
 
                 foreach (var vm in trackedjob.vms)
@@ -130,10 +127,13 @@ namespace rdrd.Controllers
                 _context.jobs.Remove(trackedjob);
                 _context.SaveChanges();
                 _context.jobs.Add(job);
+                _context.SaveChanges();
+                // The trigger changes only after both saves, so a failed save leaves it as stored.
+                if (trackedjob.schedule != null)
+                    Scheduler.JobScheduler.RemoveSchedule(job.id);
                 if (job.schedule != null)
                     if (job.is_enabled)
                         Scheduler.JobScheduler.AddJobSchedule(job.id, job.schedule);
-                _context.SaveChanges();
                 ts.Complete();
             }
 
@@ -240,6 +240,7 @@ namespace rdrd.Controllers
             catch (Exception ex)
             {
                 Logger.ErrorEx(ex);
+                return Request.CreateResponse(HttpStatusCode.InternalServerError, ex.GetFullMessage());
             }
             return Request.CreateResponse(HttpStatusCode.OK, "Job updated");
         }
