@@ -43,7 +43,7 @@ namespace tests
         {
             _api.Send(HttpMethod.Post, "api/profile", ApiFixture.Profile("silver"));
             var duplicate = _api.Send(HttpMethod.Post, "api/profile", ApiFixture.Profile("silver"));
-            Assert.Equal(HttpStatusCode.InternalServerError, duplicate.StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, duplicate.StatusCode);
             Assert.Contains("must be unique", duplicate.Content.ReadAsStringAsync().Result);
 
             var noServerType = _api.Send(HttpMethod.Post, "api/profile", ApiFixture.Profile("bronze", serverType: null));

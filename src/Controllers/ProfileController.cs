@@ -82,7 +82,7 @@ namespace rdrd.Controllers
             // database access.
             if (serviceProfile.server_type == 0)
             {
-                return Request.CreateResponse(HttpStatusCode.InternalServerError, string.Format("server_type is required, it must be vmware or hyperv"));
+                return Request.CreateResponse(HttpStatusCode.BadRequest, string.Format("server_type is required, it must be vmware or hyperv"));
             }
 
             // check for duplicate names
@@ -90,7 +90,7 @@ namespace rdrd.Controllers
 
             if (profile != null)
             {
-                return Request.CreateResponse(HttpStatusCode.InternalServerError, $"Name must be unique, '{serviceProfile.name}' already exists.");
+                return Request.CreateResponse(HttpStatusCode.BadRequest, $"Name must be unique, '{serviceProfile.name}' already exists.");
             }
 
             serviceProfile.IsValid();
@@ -123,6 +123,16 @@ namespace rdrd.Controllers
             _context.SaveChanges();
 
             return Request.CreateResponse(HttpStatusCode.OK, "profile deleted");
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                _context.Dispose();
+            }
+
+            base.Dispose(disposing);
         }
     }
 }

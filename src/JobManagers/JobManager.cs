@@ -105,13 +105,14 @@ namespace rdrd.JobManagers
 				string arguments = $"{jobid} {jobOperationType}";
 				var executablePath = Path.Combine(directoryName, "rdrjob.exe");
 
-				// Start rdrjob
-				var process = Process.Start(new ProcessStartInfo(executablePath) { WorkingDirectory = directoryName, Arguments = arguments, UseShellExecute=false, RedirectStandardInput =true});
-
-				// Success is returned even if Process.Start gives null; no session is written here
-				// for a started job.
-				if(process!=null)
-					Logger.Information(string.Format("Started job: ({0}) processId: ({1})", jobid, process.Id));
+				// Start rdrjob; the Process object is released once its id is logged, rdrjob runs on.
+				using (var process = Process.Start(new ProcessStartInfo(executablePath) { WorkingDirectory = directoryName, Arguments = arguments, UseShellExecute=false, RedirectStandardInput =true}))
+				{
+					// Success is returned even if Process.Start gives null; no session is written here
+					// for a started job.
+					if(process!=null)
+						Logger.Information(string.Format("Started job: ({0}) processId: ({1})", jobid, process.Id));
+				}
 
 				return RunJobResult.Success;
 			}
@@ -267,10 +268,10 @@ namespace rdrd.JobManagers
 			var activeJobs = new List<JobProcessDto>();
 			// Windows command line is "<exe> <jobid> <operation>" split on spaces, so a path with
 			// spaces moves these indexes.
-			var search = new ManagementObjectSearcher($"SELECT * FROM Win32_Process Where Name='{application_name}'");
-
-			// iterate the Process found
-			foreach (var obj in search.Get())
+			// iterate the Process found; the searcher and its results are released after the loop
+			using (var search = new ManagementObjectSearcher($"SELECT * FROM Win32_Process Where Name='{application_name}'"))
+			using (var processes = search.Get())
+			foreach (var obj in processes)
 			{
 				var commandLines = obj["CommandLine"].ToString().Split(new[] {' '}).ToArray().Where(s => !string.IsNullOrWhiteSpace(s)).ToArray();
 
