@@ -171,13 +171,13 @@ namespace rdrd.Controllers {
             // Grouping on start time and the result flags makes runs that share a start time and
             // result count once. A result other than Recovered, RanWithErrors or Failed falls into
             // a group with all flags false and is counted nowhere.
-            var hour = _context.job_sessions
+            var group = _context.job_sessions
                 .Where(wherefunc)
                 .GroupBy(g => new {g.start_time, ok = g.result == JobResult.Recovered, warn = g.result == JobResult.RanWithErrors, fail = g.result == JobResult.Failed});
             return new SessionStatsDto {
-                Successful = hour.Count(w=>w.Key.ok),
-                Warning = hour.Count(w=>w.Key.warn),
-                Failed = hour.Count(w=>w.Key.fail)
+                Successful = group.Count(w=>w.Key.ok),
+                Warning = group.Count(w=>w.Key.warn),
+                Failed = group.Count(w=>w.Key.fail)
             };
         }
 
