@@ -36,7 +36,7 @@ namespace tests
                     Assert.Subset(names.ToHashSet(), new[] { "job", "vm", "vm_ip", "vm_test", "vm_test_param", "job_session", "schedule", "profile" }.ToHashSet());
                 }
 
-                var client = new HttpClient { BaseAddress = new Uri("http://localhost:8085/") };
+                var client = new HttpClient { BaseAddress = new Uri(ApiFixture.Url) };
                 Assert.Equal(2, JToken.Parse(client.GetStringAsync("api/apptests/").Result).Count());
 
                 Assert.Equal("\"Closing rdrd OK\"", client.GetStringAsync("api/jobs/exit").Result);
