@@ -45,7 +45,7 @@ namespace rdrd.Controllers
                 SetLastRunTime(f);
             });
 
-            return Request.CreateResponse(HttpStatusCode.OK, (IEnumerable<job>)jobs);
+            return Request.CreateResponse(HttpStatusCode.OK, jobs);
         }
 
         [HttpGet]
@@ -517,7 +517,7 @@ namespace rdrd.Controllers
         [Route("api/jobs/compliance")]
         public HttpResponseMessage GetCompliance()
         {
-            var list = _context.jobs.Include(x => x.vms).Include(x => x.profile).Where(j => j.is_enabled && j.profile.is_compliance_enabled).ToList().ToList()
+            var list = _context.jobs.Include(x => x.vms).Include(x => x.profile).Where(j => j.is_enabled && j.profile.is_compliance_enabled).ToList()
                 .Select(j => j.GetJobCompliance()).ToList();
             return Request.CreateResponse(HttpStatusCode.OK, list);
         }
@@ -527,7 +527,7 @@ namespace rdrd.Controllers
         [Route("api/jobs/compliance/summary")]
         public object GetComplianceStats()
         {
-            var list = _context.jobs.Include(x => x.vms).Include(x => x.profile).Where(j => j.is_enabled && j.profile.is_compliance_enabled).ToList().ToList()
+            var list = _context.jobs.Include(x => x.vms).Include(x => x.profile).Where(j => j.is_enabled && j.profile.is_compliance_enabled).ToList()
                 .Select(j => j.GetJobCompliance()).ToList();
 
             dynamic dobj = new ExpandoObject();

@@ -82,7 +82,7 @@ namespace rdrd.Controllers
             // database access.
             if (serviceProfile.server_type == 0)
             {
-                return Request.CreateResponse(HttpStatusCode.BadRequest, string.Format("server_type is required, it must be vmware or hyperv"));
+                return Request.CreateResponse(HttpStatusCode.BadRequest, "server_type is required, it must be vmware or hyperv");
             }
 
             // check for duplicate names

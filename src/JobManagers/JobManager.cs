@@ -209,7 +209,6 @@ namespace rdrd.JobManagers
 			// by process name.
 			if (Environment.OSVersion.Platform == PlatformID.Unix)
 			{
-				application_name = "rdrjob.exe";
 				ConcurrentBag<JobProcessDto> active_jobs = new ConcurrentBag<JobProcessDto>();
 				
 				

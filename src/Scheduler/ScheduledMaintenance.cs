@@ -42,7 +42,7 @@ namespace rdrd.Scheduler
 					// Every old session is loaded and marked deleted, then removed in one
 					// SaveChanges.
 					rdr.job_sessions.Where(w => w.start_time < dt)
-						.ToList().ToList()
+						.ToList()
 						.ForEach(f => rdr.Entry(f).State = Microsoft.EntityFrameworkCore.EntityState.Deleted);
 					rdr.SaveChanges();
 				}

@@ -145,7 +145,7 @@ namespace rdrd.Tools
                 {
                     jobs = jobs.Where(j => j.name.ToLower().StartsWith(job_name.ToLower())).ToList();
                 }
-                return jobs.ToList().SelectMany(j => j.GetJobVmCompliance()).ToList();
+                return jobs.SelectMany(j => j.GetJobVmCompliance()).ToList();
             }
         }
 
@@ -219,9 +219,9 @@ namespace rdrd.Tools
 
             var body = (from body0 in xdoc.Elements("Body") select body0).First().Value;
             if(body != null){        
-                var report = string.Format(body.ToString(),
-                    GetHeadXml((from head0 in xdoc.Elements("Head") select head0).First().Value.ToString(), jobId, jobName, jobOperationType, jobStartTime),
-                    GetJobRunDetailsXml((from resultList in xdoc.Elements("Details") select resultList).First().Value.ToString(),
+                var report = string.Format(body,
+                    GetHeadXml((from head0 in xdoc.Elements("Head") select head0).First().Value, jobId, jobName, jobOperationType, jobStartTime),
+                    GetJobRunDetailsXml((from resultList in xdoc.Elements("Details") select resultList).First().Value,
                                         job.ToJsonDeserialized<JobDetailDto>()),
                     Resources.Titles.ReportRegards,
                     Resources.Titles.ReportRegardsName);
